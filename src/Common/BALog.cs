@@ -1,0 +1,290 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+
+namespace TCIntegratorCommHelper.Common
+{
+	/// <summary>
+	/// Static logger that queues timestamped lines in memory and appends them to a per-day file,
+	/// either at once or from a background thread that polls every 50 ms.
+	/// </summary>
+	public static class BALog
+	{
+		private static bool IS_DEBUG;
+
+		public static LOG_LEVEL CURRENT_LOG_LEVEL;
+
+		private static string PathToLog;
+
+		private static int MAX_LINES_PER_CICLE;
+
+		private static List<string> linesToLog;
+
+		private static bool writingThreadRuning;
+
+		private static bool writingThreadStoped;
+
+		public static string LogDirectoryPath;
+
+		static BALog()
+		{
+			BALog.IS_DEBUG = true;
+			BALog.CURRENT_LOG_LEVEL = LOG_LEVEL.NORMAL;
+			BALog.PathToLog = string.Empty;
+			BALog.MAX_LINES_PER_CICLE = 65536;
+			BALog.LogDirectoryPath = string.Empty;
+		}
+
+		public static void WriteToLog(string msg, bool force = false)
+		{
+			// IS_DEBUG is set true in the static constructor and never changed here, so every call
+			// flushes synchronously and the background thread is not started.
+			if (BALog.IS_DEBUG)
+			{
+				force = true;
+			}
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)).Append(" ").Append(msg);
+			string item = stringBuilder.ToString();
+			if (BALog.linesToLog == null)
+			{
+				BALog.linesToLog = new List<string>();
+			}
+			BALog.linesToLog.Add(item);
+			if (force)
+			{
+				BALog.DoWrite(true);
+				return;
+			}
+			// The thread is started only once; after StopLoggingThread it is never restarted, and
+			// later non-forced lines stay queued until a forced write.
+			if (!BALog.writingThreadRuning && !BALog.writingThreadStoped)
+			{
+				BALog.writingThreadRuning = true;
+				(new Thread(new ThreadStart(BALog.WriteLogsThread))).Start();
+			}
+		}
+
+		private static void WriteLogsThread()
+		{
+			while (BALog.writingThreadRuning && !BALog.writingThreadStoped)
+			{
+				BALog.DoWrite(false);
+				Thread.Sleep(50);
+			}
+		}
+
+		/// <summary>
+		/// A forced write flushes the whole queue; a background write takes at most
+		/// MAX_LINES_PER_CICLE lines, e.g. 70000 queued means 65536 now and 4464 on the next pass.
+		/// </summary>
+		private static void DoWrite(bool force = false)
+		{
+			try
+			{
+				// linesToLog is shared with callers and the writer thread without a lock; a
+				// NullReferenceException here, if nothing has been queued yet, is caught below.
+				int count = BALog.linesToLog.Count;
+				if (count <= 0)
+				{
+					return;
+				}
+				else
+				{
+					if (!force && count > BALog.MAX_LINES_PER_CICLE)
+					{
+						count = BALog.MAX_LINES_PER_CICLE;
+					}
+					string[] array = new string[count];
+					for (int i = 0; i < count; i++)
+					{
+						array[i] = BALog.linesToLog[i];
+					}
+					StringBuilder stringBuilder = new StringBuilder();
+					stringBuilder.Append(BALog.LogDirectoryPath);
+					string str = stringBuilder.ToString();
+					// The path is fixed on the first write, so the date in the name is the day of
+					// that first write and later writes keep going to the same file.
+					if (BALog.PathToLog == null || BALog.PathToLog == "")
+					{
+						stringBuilder.Clear();
+						// With an empty LogDirectoryPath the name starts with a backslash, which
+						// resolves to the root of the current drive.
+						stringBuilder.Append(str).Append("\\TCIntegratorCommClient_").Append(DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture)).Append(".log");
+						BALog.PathToLog = stringBuilder.ToString();
+					}
+					bool flag = false;
+					if (!Directory.Exists(str))
+					{
+						Directory.CreateDirectory(str);
+					}
+					if (Directory.Exists(str))
+					{
+						int num = 0;
+						// Up to ten attempts, 1 ms apart, to get past the file being briefly
+						// locked; setting num to 10 ends the loop on success.
+						while (num < 10)
+						{
+							try
+							{
+								if (File.Exists(BALog.PathToLog))
+								{
+									File.AppendAllLines(BALog.PathToLog, array);
+								}
+								else
+								{
+									File.WriteAllLines(BALog.PathToLog, array, Encoding.UTF8);
+								}
+								num = 10;
+							}
+							catch
+							{
+								num++;
+								Thread.Sleep(1);
+								if (num >= 10)
+								{
+									flag = true;
+								}
+							}
+						}
+					}
+					// Lines are removed only after a successful write, so a failed write keeps
+					// them for the next attempt.
+					if (!flag)
+					{
+						int num1 = count;
+						// The queue can only shrink between the copy and here if another flush
+						// ran; the cap keeps RemoveRange in range.
+						if (num1 > BALog.linesToLog.Count)
+						{
+							num1 = BALog.linesToLog.Count;
+						}
+						BALog.linesToLog.RemoveRange(0, num1);
+					}
+				}
+			}
+			catch (System.Exception exception)
+			{
+				Console.WriteLine(string.Concat("EXCEPTION WRITING LOGS: ", exception.Message));
+			}
+		}
+
+		public static void StopLoggingThread()
+		{
+			BALog.writingThreadStoped = true;
+			BALog.writingThreadRuning = false;
+		}
+
+		public static void WriteToLog(LOG_LEVEL level, string msg, bool force = false)
+		{
+			// Level filter: a message is kept only when its level does not exceed
+			// CURRENT_LOG_LEVEL, and only while IS_DEBUG is true.
+			if (level > BALog.CURRENT_LOG_LEVEL || !BALog.IS_DEBUG)
+			{
+				return;
+			}
+			BALog.WriteToLog(msg, force);
+		}
+
+		public static void WriteToLog(LOG_LEVEL level, string className, string msg)
+		{
+			if (level > BALog.CURRENT_LOG_LEVEL || !BALog.IS_DEBUG)
+			{
+				return;
+			}
+			BALog.WriteToLog(className, msg);
+		}
+
+		public static void WriteToLog(LOG_LEVEL level, string className, string methodName, string msg)
+		{
+			if (level > BALog.CURRENT_LOG_LEVEL || !BALog.IS_DEBUG)
+			{
+				return;
+			}
+			BALog.WriteToLog(className, methodName, msg);
+		}
+
+		public static void WriteToLogException(LOG_LEVEL level, string className, string methodName, string msg, System.Exception ex)
+		{
+			if (level > BALog.CURRENT_LOG_LEVEL || !BALog.IS_DEBUG)
+			{
+				return;
+			}
+			BALog.WriteToLogException(className, methodName, msg, ex);
+		}
+
+		public static void WriteToLog(LOG_LEVEL level, string className, string methodName, string msg, bool force = false)
+		{
+			if (level > BALog.CURRENT_LOG_LEVEL || !BALog.IS_DEBUG)
+			{
+				return;
+			}
+			BALog.WriteToLog(className, methodName, msg, force);
+		}
+
+		public static void WriteToLog(string className, string msg)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("[").Append(className).Append("] - ").Append(msg);
+			BALog.WriteToLog(stringBuilder.ToString(), false);
+		}
+
+		public static void WriteToLog(string className, string methodName, string msg)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("[").Append(className).Append("::").Append(methodName).Append("] - ").Append(msg);
+			BALog.WriteToLog(stringBuilder.ToString(), false);
+		}
+
+		public static void WriteToLogException(string className, string methodName, string msg, System.Exception ex)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("[").Append(className).Append("::").Append(methodName).Append("] - ").Append(msg).Append(" : ").Append(ex.Message);
+			BALog.WriteToLog(stringBuilder.ToString(), false);
+		}
+
+		public static void WriteToLog(string className, string methodName, string msg, bool force = false)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("[").Append(className).Append("::").Append(methodName).Append("] - ").Append(msg);
+			BALog.WriteToLog(stringBuilder.ToString(), force);
+		}
+
+		public static void Log(string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = -1)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			// The caller prefix is added only when the compiler filled in all three caller
+			// attributes; the defaults of "" and -1 leave the message bare.
+			if (!string.IsNullOrEmpty(sourceFilePath) && !string.IsNullOrEmpty(memberName) && sourceLineNumber >= 0)
+			{
+				stringBuilder.Append(string.Format("[ {0}:{1} | {2} ] - ", Path.GetFileName(sourceFilePath), sourceLineNumber, memberName));
+			}
+			stringBuilder.Append(msg);
+			BALog.WriteToLog(stringBuilder.ToString(), false);
+		}
+
+		public static void LogError(string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = -1)
+		{
+			BALog.Log(string.Concat("ERROR: ", msg), memberName, sourceFilePath, sourceLineNumber);
+		}
+
+		public static void LogException(System.Exception e, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = -1)
+		{
+			BALog.Log(string.Concat("EXCEPTION: ", e.Message), memberName, sourceFilePath, sourceLineNumber);
+		}
+
+		public static void Debug(string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = -1)
+		{
+			// Either condition is enough, so while IS_DEBUG is true Debug logs regardless of
+			// CURRENT_LOG_LEVEL.
+			if (BALog.CURRENT_LOG_LEVEL >= LOG_LEVEL.FULL_DEBUG || BALog.IS_DEBUG)
+			{
+				BALog.Log(msg, memberName, sourceFilePath, sourceLineNumber);
+			}
+		}
+	}
+}
