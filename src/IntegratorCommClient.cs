@@ -252,6 +252,19 @@ namespace TCIntegratorCommHelper
                 HttpResponseMessage response = null;
                 WebProxy proxy = null;
                 HttpClientHandler clientHandler = new HttpClientHandler();
+                // The handler calls only its own callback, so it hands on to the delegate above. Mono's
+                // TLS layer gives a chain whose elements hold no status, which the delegate reads: the
+                // chain is built again from the same certificates, with revocation checked by default.
+                clientHandler.ServerCertificateCustomValidationCallback = (request, cert, chain, errors) =>
+                {
+                    X509Chain statusChain = new X509Chain();
+                    foreach (X509ChainElement element in chain.ChainElements)
+                    {
+                        statusChain.ChainPolicy.ExtraStore.Add(element.Certificate);
+                    }
+                    statusChain.Build(cert);
+                    return ServicePointManager.ServerCertificateValidationCallback(request, cert, statusChain, errors);
+                };
                 HttpClient client = new HttpClient(clientHandler);
                 //by default close connection after each call
                 client.DefaultRequestHeaders.ConnectionClose = true;
