@@ -74,7 +74,7 @@ namespace TCIntegratorCommHelper.Tests
             get { lock (requests) { return requests.ToList(); } }
         }
 
-        /// <summary>The value of a field of the first request's SOAP body, found by local name.</summary>
+        /// <summary>An element of the single request's SOAP body, found by its local name.</summary>
         public XElement Field(string localName)
         {
             string request = Requests.Single();
