@@ -120,7 +120,12 @@ namespace TCIntegratorCommHelper.Tests
             var head = new StringBuilder();
             while (!head.ToString().EndsWith("\r\n\r\n"))
             {
-                head.Append((char)stream.ReadByte());
+                int next = stream.ReadByte();
+                if (next < 0)
+                {
+                    return;
+                }
+                head.Append((char)next);
             }
             string length = head.ToString().Split('\n').Select(l => l.Trim())
                 .FirstOrDefault(l => l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase));
