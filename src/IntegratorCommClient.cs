@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Reflection;
+using System.Security;
 
 namespace TCIntegratorCommHelper
 {
@@ -140,7 +141,7 @@ namespace TCIntegratorCommHelper
                 // Check for revocation status of certificate.
                 ServicePointManager.CheckCertificateRevocationList = true;
                 //call back for establishing a secure connection
-                ServicePointManager.ServerCertificateValidationCallback += delegate(object message, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
+                RemoteCertificateValidationCallback validationCallback = delegate(object message, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
                 {
                     bool result = false;
                     BALog.Log("Certificate Information - S=" + cert.Subject + " | I=" + cert.Issuer + " | FingerPrint=" + cert.GetCertHashString());
@@ -247,6 +248,8 @@ namespace TCIntegratorCommHelper
 
                     return result;
                 };
+                // Added for this call alone and removed when it ends, so no earlier client's delegate runs.
+                ServicePointManager.ServerCertificateValidationCallback += validationCallback;
                 #endregion
 
                 HttpResponseMessage response = null;
@@ -378,6 +381,7 @@ namespace TCIntegratorCommHelper
                     string responseContent = await response.Content.ReadAsStringAsync();
                     BALog.Log("HTTPCode: " + response.StatusCode.ToString());
                     BALog.Log("Response - " + responseContent);
+                    response.EnsureSuccessStatusCode();
                 }
                 catch (Exception exp)
                 {
@@ -393,6 +397,7 @@ namespace TCIntegratorCommHelper
                 {
                     clientHandler.Dispose();
                     client.Dispose();
+                    ServicePointManager.ServerCertificateValidationCallback -= validationCallback;
                 }
             }
             else
@@ -411,7 +416,7 @@ namespace TCIntegratorCommHelper
                 BALog.Log("Preparing agent heartbeat...");
                 postStrBuilder.Append("<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:#namespace#=\"http://#namespace#.nobj.vendor.example/\">\r\n");
                 postStrBuilder.Append("   <soap:Header/>\r\n<soap:Body>\r\n<#namespace#:mspaHeartbeat>\r\n");//open tag
-                postStrBuilder.Append("         <#namespace#:uuid>" + serverUniqueID + "</#namespace#:uuid>\r\n");
+                postStrBuilder.Append("         <#namespace#:uuid>" + SecurityElement.Escape(serverUniqueID) + "</#namespace#:uuid>\r\n");
                 postStrBuilder.Append("         <#namespace#:eventType>" + eventType.ToString() + "</#namespace#:eventType>\r\n");
                 postStrBuilder.Append("         <#namespace#:validity>" + eventTTL.ToString() + "</#namespace#:validity>\r\n");
                 postStrBuilder.Append("      </#namespace#:mspaHeartbeat>\r\n");
@@ -428,8 +433,8 @@ namespace TCIntegratorCommHelper
                 postStrBuilder.AppendLine("<soapenv:Header/>");
                 postStrBuilder.AppendLine("<soapenv:Body>");
                 postStrBuilder.AppendLine("<#namespace#:remoteControlMSPAStartEndTimeSubmit>");
-                postStrBuilder.AppendLine("<#namespace#:mspaSessionID>" + mspaSessionID + "</#namespace#:mspaSessionID>");
-                postStrBuilder.AppendLine("<#namespace#:remoteControlTaskId>" + remoteTaskID + "</#namespace#:remoteControlTaskId>");
+                postStrBuilder.AppendLine("<#namespace#:mspaSessionID>" + SecurityElement.Escape(mspaSessionID) + "</#namespace#:mspaSessionID>");
+                postStrBuilder.AppendLine("<#namespace#:remoteControlTaskId>" + SecurityElement.Escape(remoteTaskID) + "</#namespace#:remoteControlTaskId>");
                 postStrBuilder.AppendLine("<#namespace#:isStart>" + (isStartEvent == true ? "true" : "false") + "</#namespace#:isStart>");
                 postStrBuilder.AppendLine("<#namespace#:startOrEndTime>" + timeStampStrSoap + "</#namespace#:startOrEndTime>");
                 postStrBuilder.AppendLine("</#namespace#:remoteControlMSPAStartEndTimeSubmit>");
@@ -443,8 +448,8 @@ namespace TCIntegratorCommHelper
                 postStrBuilder.AppendLine("<soapenv:Header/>");
                 postStrBuilder.AppendLine("<soapenv:Body>");
                 postStrBuilder.AppendLine("<#namespace#:recordRemoteUserName>");
-                postStrBuilder.AppendLine("<#namespace#:mspaSessionID>" + mspaSessionID + "</#namespace#:mspaSessionID>");
-                postStrBuilder.AppendLine("<#namespace#:remoteUserName>" + techUsername + "</#namespace#:remoteUserName>");
+                postStrBuilder.AppendLine("<#namespace#:mspaSessionID>" + SecurityElement.Escape(mspaSessionID) + "</#namespace#:mspaSessionID>");
+                postStrBuilder.AppendLine("<#namespace#:remoteUserName>" + SecurityElement.Escape(techUsername) + "</#namespace#:remoteUserName>");
                 postStrBuilder.AppendLine("</#namespace#:recordRemoteUserName>");
                 postStrBuilder.AppendLine("</soapenv:Body>");
                 postStrBuilder.AppendLine("</soapenv:Envelope>");
@@ -463,9 +468,9 @@ namespace TCIntegratorCommHelper
                 postStrBuilder.AppendLine("<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
                 postStrBuilder.AppendLine("<SOAP-ENV:Body>");
                 postStrBuilder.AppendLine("<remoteControlMSPACheckSubmit xmlns=\"http://#namespace#.nobj.vendor.example/\">");
-                postStrBuilder.AppendLine("<mspaSessionID>" + mspaSessionID + "</mspaSessionID>");
+                postStrBuilder.AppendLine("<mspaSessionID>" + SecurityElement.Escape(mspaSessionID) + "</mspaSessionID>");
                 postStrBuilder.AppendLine("<remoteControlTaskId>0</remoteControlTaskId>");
-                postStrBuilder.AppendLine("<name>" + serviceOrProcessName +"</name>");
+                postStrBuilder.AppendLine("<name>" + SecurityElement.Escape(serviceOrProcessName) +"</name>");
                 postStrBuilder.AppendLine("<descriptorId>" + (heartbeatType == HeartbeatType.ServiceCheck ? SERVICE_CHECK_DESCRIPTOR_ID : PROCESS_CHECK_DESCRIPTOR_ID)+ "</descriptorId>");
                 postStrBuilder.AppendLine("<action>Add</action>");
                 postStrBuilder.AppendLine("</remoteControlMSPACheckSubmit>");
@@ -484,7 +489,7 @@ namespace TCIntegratorCommHelper
         /// <summary>
         /// Load settings from config.ini file.
         /// </summary>
-        /// <returns>true if at least one valid proxy settings were found|false if no valid proxy settings were found</returns>
+        /// <returns>true if valid proxy settings for the URL's scheme were found|false if none were found</returns>
         private bool LoadSettingsFromConfigFile()
         {
             bool bProxySettingsFound = false;
@@ -509,7 +514,7 @@ namespace TCIntegratorCommHelper
                 strictCertificateRevocationEnabled = BAClientIni.Instance.StrictCertificateRevocationEnabled;
                 BALog.Log("Strict Revocation - " + strictCertificateRevocationEnabled.ToString());
 
-                if ((!string.IsNullOrEmpty(proxyHTTPSHost) && proxyHTTPSPort > 0) || (!string.IsNullOrEmpty(proxyHTTPHost) && proxyHTTPPort > 0))
+                if ((integratorURL.StartsWith("https://") && !string.IsNullOrEmpty(proxyHTTPSHost) && proxyHTTPSPort > 0) || (integratorURL.StartsWith("http://") && !string.IsNullOrEmpty(proxyHTTPHost) && proxyHTTPPort > 0))
                 {
                     BALog.Log("HTTPHost - " + proxyHTTPHost);
                     BALog.Log("HTTPPort - " + proxyHTTPPort.ToString());

@@ -95,6 +95,7 @@ namespace TCIntegratorCommHelper.Common
             {
                 StringBuilder sb = new StringBuilder();
                 sb.Append("Exception: ").Append(ex.Message);
+                Console.WriteLine(sb.ToString());
             }
             return "";
         }

@@ -101,6 +101,9 @@ namespace TCIntegratorCommHelper.Common
         public BAClientIni()
         {
             Converter<string, string> passthru = (x) => x;
+            // Passwords are held decrypted and written encrypted, in the ini file's form.
+            Converter<string, string> decrypt = (x) => DecryptProxyPass(x, PROXY_REG_ENCRYPT_PASSWD);
+            Converter<string, string> encrypt = (x) => String.IsNullOrEmpty(x) ? x : SafePasswd.EncryptPassword(PROXY_REG_ENCRYPT_PASSWD, x);
             // Keys are lower-case so that ApplyConfiguration can match names case-insensitively.
             // Insertion order decides the order of sections and lines in GetConfigLines.
             settings = new OrderedDictionary
@@ -117,19 +120,19 @@ namespace TCIntegratorCommHelper.Common
                 { "httpproxyauth", new Setting<bool>("Proxy", "HTTPProxyAuth", () => HTTPProxyAuth, (val) => HTTPProxyAuth = val, ParseBoolValue, ToString) },
                 { "httpproxyauthmethod", new Setting<int>("Proxy", "HTTPProxyAuthMethod", () => HTTPProxyAuthMethod, (val) => HTTPProxyAuthMethod = val, ParseInt32Value, ToString) },
                 { "httpproxyusername", new Setting<string>("Proxy", "HTTPProxyUsername", () => HTTPProxyUsername, (val) => HTTPProxyUsername = val, passthru, passthru) },
-                { "httpproxypass", new Setting<string>("Proxy", "HTTPProxyPass", () => HTTPProxyPass, (val) => HTTPProxyPass = val, passthru, passthru) },
+                { "httpproxypass", new Setting<string>("Proxy", "HTTPProxyPass", () => HTTPProxyPass, (val) => HTTPProxyPass = val, decrypt, encrypt) },
                 { "httpsproxy", new Setting<string>("Proxy", "HTTPSProxy", () => HTTPSProxy, (val) => HTTPSProxy = val, passthru, passthru) },
                 { "httpsproxyport", new Setting<int>("Proxy", "HTTPSProxyPort", () => HTTPSProxyPort, (val) => HTTPSProxyPort = val, ParseInt32Value, ToString) },
                 { "httpsproxyauth", new Setting<bool>("Proxy", "HTTPSProxyAuth", () => HTTPSProxyAuth, (val) => HTTPSProxyAuth = val, ParseBoolValue, ToString) },
                 { "httpsproxyauthmethod", new Setting<int>("Proxy", "HTTPSProxyAuthMethod", () => HTTPSProxyAuthMethod, (val) => HTTPSProxyAuthMethod = val, ParseInt32Value, ToString) },
                 { "httpsproxyusername", new Setting<string>("Proxy", "HTTPSProxyUsername", () => HTTPSProxyUsername, (val) => HTTPSProxyUsername = val, passthru, passthru) },
-                { "httpsproxypass", new Setting<string>("Proxy", "HTTPSProxyPass", () => HTTPSProxyPass, (val) => HTTPSProxyPass = val, passthru, passthru) },
+                { "httpsproxypass", new Setting<string>("Proxy", "HTTPSProxyPass", () => HTTPSProxyPass, (val) => HTTPSProxyPass = val, decrypt, encrypt) },
                 { "socksproxy", new Setting<string>("Proxy", "SOCKSProxy", () => SOCKSProxy, (val) => SOCKSProxy = val, passthru, passthru) },
                 { "socksproxyport", new Setting<int>("Proxy", "SOCKSProxyPort", () => SOCKSProxyPort, (val) => SOCKSProxyPort = val, ParseInt32Value, ToString) },
                 { "socksproxyversion", new Setting<int>("Proxy", "SOCKSProxyVersion", () => SOCKSProxyVersion, (val) => SOCKSProxyVersion = val, ParseInt32Value, ToString) },
                 { "socksproxyauth", new Setting<bool>("Proxy", "SOCKSProxyAuth", () => SOCKSProxyAuth, (val) => SOCKSProxyAuth = val, ParseBoolValue, ToString) },
                 { "socksproxyusername", new Setting<string>("Proxy", "SOCKSProxyUsername", () => SOCKSProxyUsername, (val) => SOCKSProxyUsername = val, passthru, passthru) },
-                { "socksproxypass", new Setting<string>("Proxy", "SOCKSProxyPass", () => SOCKSProxyPass, (val) => SOCKSProxyPass = val, passthru, passthru) },
+                { "socksproxypass", new Setting<string>("Proxy", "SOCKSProxyPass", () => SOCKSProxyPass, (val) => SOCKSProxyPass = val, decrypt, encrypt) },
             };
         }
 
@@ -335,8 +338,7 @@ namespace TCIntegratorCommHelper.Common
 
         /// <summary>
         /// Groups settings by section in first-seen order, then emits each section as a "[Section]"
-        /// header followed by its "Key=value" lines. Passwords are written as they are held in
-        /// memory.
+        /// header followed by its "Key=value" lines. Passwords are written encrypted.
         /// </summary>
         public List<string> GetConfigLines()
         {

@@ -30,6 +30,8 @@ namespace TCIntegratorCommHelper.Common
 
 		public static string LogDirectoryPath;
 
+		private static readonly object logLock = new object();
+
 		static BALog()
 		{
 			BALog.IS_DEBUG = true;
@@ -50,11 +52,14 @@ namespace TCIntegratorCommHelper.Common
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)).Append(" ").Append(msg);
 			string item = stringBuilder.ToString();
-			if (BALog.linesToLog == null)
+			lock (BALog.logLock)
 			{
-				BALog.linesToLog = new List<string>();
+				if (BALog.linesToLog == null)
+				{
+					BALog.linesToLog = new List<string>();
+				}
+				BALog.linesToLog.Add(item);
 			}
-			BALog.linesToLog.Add(item);
 			if (force)
 			{
 				BALog.DoWrite(true);
@@ -84,10 +89,10 @@ namespace TCIntegratorCommHelper.Common
 		/// </summary>
 		private static void DoWrite(bool force = false)
 		{
+			lock (BALog.logLock)
 			try
 			{
-				// linesToLog is shared with callers and the writer thread without a lock; a
-				// NullReferenceException here, if nothing has been queued yet, is caught below.
+				// A NullReferenceException here, if nothing has been queued yet, is caught below.
 				int count = BALog.linesToLog.Count;
 				if (count <= 0)
 				{
@@ -107,22 +112,24 @@ namespace TCIntegratorCommHelper.Common
 					StringBuilder stringBuilder = new StringBuilder();
 					stringBuilder.Append(BALog.LogDirectoryPath);
 					string str = stringBuilder.ToString();
-					// The path is fixed on the first write, so the date in the name is the day of
-					// that first write and later writes keep going to the same file.
-					if (BALog.PathToLog == null || BALog.PathToLog == "")
+					string day = DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+					// The path is fixed on the first write of each day, so the date in the name is
+					// the day of the write.
+					if (BALog.PathToLog == null || BALog.PathToLog == "" || !BALog.PathToLog.EndsWith(day + ".log"))
 					{
 						stringBuilder.Clear();
 						// With an empty LogDirectoryPath the name starts with a backslash, which
-						// resolves to the root of the current drive.
-						stringBuilder.Append(str).Append("\\TCIntegratorCommClient_").Append(DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture)).Append(".log");
-						BALog.PathToLog = stringBuilder.ToString();
+						// resolves to the root of the current drive. The full path is kept, as Mono
+						// finds no relative path with a backslash in File.Exists.
+						stringBuilder.Append(str).Append("\\TCIntegratorCommClient_").Append(day).Append(".log");
+						BALog.PathToLog = Path.GetFullPath(stringBuilder.ToString());
 					}
 					bool flag = false;
-					if (!Directory.Exists(str))
+					if (str != "" && !Directory.Exists(str))
 					{
 						Directory.CreateDirectory(str);
 					}
-					if (Directory.Exists(str))
+					if (str == "" || Directory.Exists(str))
 					{
 						int num = 0;
 						// Up to ten attempts, 1 ms apart, to get past the file being briefly
@@ -157,8 +164,8 @@ namespace TCIntegratorCommHelper.Common
 					if (!flag)
 					{
 						int num1 = count;
-						// The queue can only shrink between the copy and here if another flush
-						// ran; the cap keeps RemoveRange in range.
+						// Under the lock no other flush runs between the copy and here; the cap
+						// keeps RemoveRange in range all the same.
 						if (num1 > BALog.linesToLog.Count)
 						{
 							num1 = BALog.linesToLog.Count;

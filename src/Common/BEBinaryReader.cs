@@ -18,13 +18,25 @@ namespace TCIntegratorCommHelper.Common
 		{
 		}
 
+		/// <summary>
+		/// Fills the buffer across partial reads, as the base class's readers do, and throws
+		/// EndOfStreamException when the stream ends first.
+		/// </summary>
+		private void ReadFully(byte[] buffer)
+		{
+			byte[] bytes = this.ReadBytes(buffer.Length);
+			if (bytes.Length < buffer.Length)
+			{
+				throw new EndOfStreamException();
+			}
+			bytes.CopyTo(buffer, 0);
+		}
+
 		public override double ReadDouble()
 		{
 			// This assumes a little-endian host, on which reversing 00 00 00 01 yields 1.
 			byte[] numArray = new byte[8];
-			// The count returned by Read is not checked, so a short stream leaves the trailing
-			// bytes as zero and they are still converted.
-			this.Read(numArray, 0, 8);
+			this.ReadFully(numArray);
 			Array.Reverse(numArray);
 			return BitConverter.ToDouble(numArray, 0);
 		}
@@ -32,7 +44,7 @@ namespace TCIntegratorCommHelper.Common
 		public override short ReadInt16()
 		{
 			byte[] numArray = new byte[2];
-			this.Read(numArray, 0, 2);
+			this.ReadFully(numArray);
 			Array.Reverse(numArray);
 			return BitConverter.ToInt16(numArray, 0);
 		}
@@ -40,7 +52,7 @@ namespace TCIntegratorCommHelper.Common
 		public override int ReadInt32()
 		{
 			byte[] numArray = new byte[4];
-			this.Read(numArray, 0, 4);
+			this.ReadFully(numArray);
 			Array.Reverse(numArray);
 			return BitConverter.ToInt32(numArray, 0);
 		}
@@ -48,7 +60,7 @@ namespace TCIntegratorCommHelper.Common
 		public override long ReadInt64()
 		{
 			byte[] numArray = new byte[8];
-			this.Read(numArray, 0, 8);
+			this.ReadFully(numArray);
 			Array.Reverse(numArray);
 			return BitConverter.ToInt64(numArray, 0);
 		}
@@ -56,7 +68,7 @@ namespace TCIntegratorCommHelper.Common
 		public override float ReadSingle()
 		{
 			byte[] numArray = new byte[4];
-			this.Read(numArray, 0, 4);
+			this.ReadFully(numArray);
 			Array.Reverse(numArray);
 			return BitConverter.ToSingle(numArray, 0);
 		}
@@ -65,7 +77,7 @@ namespace TCIntegratorCommHelper.Common
 		public override ushort ReadUInt16()
 		{
 			byte[] numArray = new byte[2];
-			this.Read(numArray, 0, 2);
+			this.ReadFully(numArray);
 			Array.Reverse(numArray);
 			return BitConverter.ToUInt16(numArray, 0);
 		}
@@ -74,7 +86,7 @@ namespace TCIntegratorCommHelper.Common
 		public override uint ReadUInt32()
 		{
 			byte[] numArray = new byte[4];
-			this.Read(numArray, 0, 4);
+			this.ReadFully(numArray);
 			Array.Reverse(numArray);
 			return BitConverter.ToUInt32(numArray, 0);
 		}
@@ -83,7 +95,7 @@ namespace TCIntegratorCommHelper.Common
 		public override ulong ReadUInt64()
 		{
 			byte[] numArray = new byte[8];
-			this.Read(numArray, 0, 8);
+			this.ReadFully(numArray);
 			Array.Reverse(numArray);
 			return BitConverter.ToUInt64(numArray, 0);
 		}

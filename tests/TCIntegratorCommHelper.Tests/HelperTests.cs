@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using TCIntegratorCommHelper.Common;
 using Xunit;
 
@@ -44,6 +46,20 @@ namespace TCIntegratorCommHelper.Tests
         }
 
         [Fact]
+        public void GetConfigLinesWritesALoadedPasswordEncryptedAndReadsItBack()
+        {
+            var ini = new BAClientIni();
+            ini.LoadSettingsFromIni(new StringReader("HTTPProxyPassword=AAECAwQFBgcICQoLDA0ODxPFHSkvv1mJXtcy8aatOjw-"));
+            string line = ini.GetConfigLines().Single(l => l.StartsWith("HTTPProxyPass="));
+            Assert.DoesNotContain("Pr0xy-Pass", line);
+            string key = null, value = null;
+            Assert.True(BAClientIni.ParseLine(line, ref key, ref value));
+            var copy = new BAClientIni();
+            copy.ApplyConfiguration(key, value);
+            Assert.Equal("Pr0xy-Pass", copy.HTTPProxyPass);
+        }
+
+        [Fact]
         public void GetIniFilePathJoinsTheFolderOrGivesNull()
         {
             Assert.Equal(Path.Combine("base", "MSP Anywhere Console", "MSPAClient.ini"), BAClientIni.GetIniFilePath("base"));
@@ -61,6 +77,47 @@ namespace TCIntegratorCommHelper.Tests
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, stream.ToArray());
             stream.Position = 0;
             Assert.Equal(0x01020304, new BEBinaryReader(stream).ReadInt32());
+        }
+
+        private sealed class ByteAtATimeStream : MemoryStream
+        {
+            public ByteAtATimeStream(byte[] bytes) : base(bytes) { }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 1));
+            }
+        }
+
+        [Fact]
+        public void ReadsAcrossPartialReadsAndThrowsWhereTheStreamEnds()
+        {
+            var reader = new BEBinaryReader(new ByteAtATimeStream(new byte[] { 1, 2, 3, 4, 0, 5, 6 }));
+            Assert.Equal(0x01020304, reader.ReadInt32());
+            Assert.Equal(5, reader.ReadInt16());
+            Assert.Throws<EndOfStreamException>(() => reader.ReadDouble());
+        }
+    }
+
+    public class BALogTests
+    {
+        [Fact]
+        public void LinesOfTwoThreadsEachLandOnceInTheDefaultFileWithNoFolderSet()
+        {
+            string tag = Guid.NewGuid().ToString("N");
+            Thread[] threads = Enumerable.Range(0, 2).Select(t => new Thread(() =>
+            {
+                for (int i = 0; i < 500; i++)
+                {
+                    BALog.Log(tag + " " + t + " " + i);
+                }
+            })).ToArray();
+            Array.ForEach(threads, t => t.Start());
+            Array.ForEach(threads, t => t.Join());
+            string file = Path.GetFullPath("\\TCIntegratorCommClient_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            string[] lines = File.ReadAllLines(file).Where(l => l.Contains(tag)).ToArray();
+            Assert.Equal(1000, lines.Length);
+            Assert.Equal(1000, lines.Distinct().Count());
         }
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace TCIntegratorCommHelper.Tests
@@ -12,6 +13,11 @@ namespace TCIntegratorCommHelper.Tests
     /// </summary>
     public class JobTests
     {
+        private static X509Certificate2 Certificate()
+        {
+            return new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "selfsigned.pfx"), "test");
+        }
+
         private static string Url(Listener listener, string path = "ii2Server", string scheme = "http")
         {
             return ProgramRun.Base64Url(scheme + "://127.0.0.1:" + listener.Port + "/" + path);
@@ -35,6 +41,10 @@ namespace TCIntegratorCommHelper.Tests
                 ProgramRun.Start("-url", Url(listener), "-a", "-suid", "id2", "-et", "soon");
                 Assert.Equal("-1", listener.Field("eventType").Value);
                 Assert.Equal("360", listener.Field("validity").Value);
+            }
+            using (var listener = new Listener(null, "500 Internal Server Error"))
+            {
+                Assert.Equal(4, ProgramRun.Start("-url", Url(listener), "-suid", "id3").ExitCode);
             }
         }
 
@@ -61,15 +71,15 @@ namespace TCIntegratorCommHelper.Tests
         {
             using (var listener = new Listener())
             {
-                ProgramRun run = ProgramRun.Start("-url", Url(listener), "-vtech", "-sid", "S1", "-tu64", ProgramRun.Base64Url("Ann Tech"));
+                ProgramRun run = ProgramRun.Start("-url", Url(listener), "-vtech", "-sid", "S1", "-tu64", ProgramRun.Base64Url("Ann <&> Tech"));
                 Assert.Equal(3, run.ExitCode);
                 Assert.Equal("S1", listener.Field("mspaSessionID").Value);
-                Assert.Equal("Ann Tech", listener.Field("remoteUserName").Value);
+                Assert.Equal("Ann <&> Tech", listener.Field("remoteUserName").Value);
             }
         }
 
         [Theory]
-        [InlineData("-svchk", "Spooler", "1013")]
+        [InlineData("-svchk", "Spooler & <Co>", "1013")]
         [InlineData("-pchk", "notepad.exe", "1024")]
         public void ServiceAndProcessChecks(string flag, string name, string descriptorId)
         {
@@ -137,6 +147,15 @@ namespace TCIntegratorCommHelper.Tests
                 ProgramRun.Start("-url", Url(listener), "-suid", "id1", "-cfg", Path.Combine(Path.GetTempPath(), "no-such.ini"));
                 Assert.StartsWith("POST /ii2Server HTTP/1.1", Assert.Single(listener.Requests));
             }
+            // Only the HTTP proxy is set, so an https URL goes straight to its endpoint.
+            using (var listener = new Listener(Certificate()))
+            {
+                string ini = Path.GetTempFileName();
+                File.WriteAllLines(ini, new[] { "[Proxy]", "HTTPProxy=127.0.0.1", "HTTPProxyPort=9" });
+                ProgramRun run = ProgramRun.Start("-url", Url(listener, scheme: "https"), "-suid", "id1", "-sv", "-cfg", ini);
+                Assert.Equal(1, run.ExitCode);
+                Assert.StartsWith("POST /ii2Server HTTP/1.1", Assert.Single(listener.Requests));
+            }
         }
 
         [Theory]
@@ -144,13 +163,29 @@ namespace TCIntegratorCommHelper.Tests
         [InlineData(false, 4)]
         public void CertificateCheckOfAnHttpsEndpoint(bool skipValidation, int exitCode)
         {
-            var certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "selfsigned.pfx"), "test");
-            using (var listener = new Listener(certificate))
+            using (var listener = new Listener(Certificate()))
             {
                 string url = Url(listener, scheme: "https");
                 ProgramRun run = skipValidation ? ProgramRun.Start("-url", url, "-suid", "id1", "-sv") : ProgramRun.Start("-url", url, "-suid", "id1");
                 Assert.Equal(exitCode, run.ExitCode);
                 Assert.Equal(skipValidation ? 1 : 0, listener.Requests.Count);
+            }
+        }
+
+        [Fact]
+        public async Task EachCallChecksTheCertificateForItsOwnClientAlone()
+        {
+            using (var listener = new Listener())
+            using (var tlsListener = new Listener(Certificate()))
+            {
+                var first = new IntegratorCommClient(Url(listener), true, "");
+                first.SetHeartbeatForAgent("id1", -1, 360);
+                await first.CallIntegrator();
+                var second = new IntegratorCommClient(Url(tlsListener, scheme: "https"), true, "");
+                second.SetHeartbeatForAgent("id2", -1, 360);
+                await second.CallIntegrator();
+                Assert.Equal(HeartbeatResult.SuccessNoTLS, second.ReturnCode);
+                Assert.Equal(HeartbeatResult.InvalidCertificate, first.ReturnCode);
             }
         }
 

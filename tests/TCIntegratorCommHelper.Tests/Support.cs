@@ -16,7 +16,7 @@ namespace TCIntegratorCommHelper.Tests
 {
     /// <summary>
     /// One run of the built program as a user starts it: mono, MONO_IOMAP=all, the flags and a
-    /// -lp folder of its own.
+    /// -lp folder of its own, named relative to the working folder.
     /// </summary>
     internal sealed class ProgramRun
     {
@@ -30,11 +30,12 @@ namespace TCIntegratorCommHelper.Tests
 
         public static ProgramRun Start(params string[] args)
         {
-            string logDir = Path.Combine(Path.GetTempPath(), "tcich-" + Guid.NewGuid().ToString("N"));
+            string logDir = "tcich-" + Guid.NewGuid().ToString("N");
             string exe = typeof(BABase64).Assembly.Location;
             var info = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Concat(new[] { "-lp", logDir }).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
+                WorkingDirectory = Path.GetTempPath(),
                 RedirectStandardOutput = true,
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -42,7 +43,7 @@ namespace TCIntegratorCommHelper.Tests
             {
                 process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                string logFile = Path.Combine(logDir, "TCIntegratorCommClient_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+                string logFile = Path.Combine(Path.GetTempPath(), logDir, "TCIntegratorCommClient_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
                 return new ProgramRun { ExitCode = process.ExitCode, Log = File.ReadAllText(logFile) };
             }
         }
