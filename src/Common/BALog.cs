@@ -70,7 +70,7 @@ namespace TCIntegratorCommHelper.Common
 			if (!BALog.writingThreadRuning && !BALog.writingThreadStoped)
 			{
 				BALog.writingThreadRuning = true;
-				(new Thread(new ThreadStart(BALog.WriteLogsThread))).Start();
+				new Thread(BALog.WriteLogsThread).Start();
 			}
 		}
 
@@ -104,73 +104,69 @@ namespace TCIntegratorCommHelper.Common
 					{
 						count = BALog.MAX_LINES_PER_CICLE;
 					}
-					string[] array = new string[count];
+					string[] lines = new string[count];
 					for (int i = 0; i < count; i++)
 					{
-						array[i] = BALog.linesToLog[i];
+						lines[i] = BALog.linesToLog[i];
 					}
-					StringBuilder stringBuilder = new StringBuilder();
-					stringBuilder.Append(BALog.LogDirectoryPath);
-					string str = stringBuilder.ToString();
+					string directory = BALog.LogDirectoryPath;
 					string day = DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 					// The path is fixed on the first write of each day, so the date in the name is
 					// the day of the write.
 					if (BALog.PathToLog == null || BALog.PathToLog == "" || !BALog.PathToLog.EndsWith(day + ".log"))
 					{
-						stringBuilder.Clear();
 						// With an empty LogDirectoryPath the name starts with a backslash, which
 						// resolves to the root of the current drive. The full path is kept, as Mono
 						// finds no relative path with a backslash in File.Exists.
-						stringBuilder.Append(str).Append("\\TCIntegratorCommClient_").Append(day).Append(".log");
-						BALog.PathToLog = Path.GetFullPath(stringBuilder.ToString());
+						BALog.PathToLog = Path.GetFullPath(directory + "\\TCIntegratorCommClient_" + day + ".log");
 					}
-					bool flag = false;
-					if (str != "" && !Directory.Exists(str))
+					bool writeFailed = false;
+					if (directory != "" && !Directory.Exists(directory))
 					{
-						Directory.CreateDirectory(str);
+						Directory.CreateDirectory(directory);
 					}
-					if (str == "" || Directory.Exists(str))
+					if (directory == "" || Directory.Exists(directory))
 					{
-						int num = 0;
+						int attempts = 0;
 						// Up to ten attempts, 1 ms apart, to get past the file being briefly
-						// locked; setting num to 10 ends the loop on success.
-						while (num < 10)
+						// locked; setting attempts to 10 ends the loop on success.
+						while (attempts < 10)
 						{
 							try
 							{
 								if (File.Exists(BALog.PathToLog))
 								{
-									File.AppendAllLines(BALog.PathToLog, array);
+									File.AppendAllLines(BALog.PathToLog, lines);
 								}
 								else
 								{
-									File.WriteAllLines(BALog.PathToLog, array, Encoding.UTF8);
+									File.WriteAllLines(BALog.PathToLog, lines, Encoding.UTF8);
 								}
-								num = 10;
+								attempts = 10;
 							}
 							catch
 							{
-								num++;
+								attempts++;
 								Thread.Sleep(1);
-								if (num >= 10)
+								if (attempts >= 10)
 								{
-									flag = true;
+									writeFailed = true;
 								}
 							}
 						}
 					}
 					// Lines are removed only after a successful write, so a failed write keeps
 					// them for the next attempt.
-					if (!flag)
+					if (!writeFailed)
 					{
-						int num1 = count;
+						int written = count;
 						// Under the lock no other flush runs between the copy and here; the cap
 						// keeps RemoveRange in range all the same.
-						if (num1 > BALog.linesToLog.Count)
+						if (written > BALog.linesToLog.Count)
 						{
-							num1 = BALog.linesToLog.Count;
+							written = BALog.linesToLog.Count;
 						}
-						BALog.linesToLog.RemoveRange(0, num1);
+						BALog.linesToLog.RemoveRange(0, written);
 					}
 				}
 			}
