@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace TCIntegratorCommHelper.Common
@@ -10,25 +9,21 @@ namespace TCIntegratorCommHelper.Common
 	/// </summary>
 	internal class BufferTools
 	{
-		public BufferTools()
-		{
-		}
-
 		public int readPacketSize(ByteBuffer buf)
 		{
-			int num = 0;
+			int size = 0;
 			try
 			{
-				num = this.readPacketSize(buf.ToArray());
+				size = this.readPacketSize(buf.ToArray());
 			}
 			catch (Exception exception)
 			{
-				BALog.LogException(exception, "readPacketSize", "C:\\home\\jenkins\\agent\\workspace\\dules_tc-win-agent-modules_stage\\TCIntegratorCommHelper\\TCIntegratorCommHelper\\BufferTools.cs", 19);
+				BALog.LogException(exception);
 				// -1 tells the caller that the length could not be read, e.g. when there are fewer
 				// than four bytes.
-				num = -1;
+				size = -1;
 			}
-			return num;
+			return size;
 		}
 
 		public int readPacketSize(byte[] buf)
@@ -40,10 +35,9 @@ namespace TCIntegratorCommHelper.Common
 
 		public int readIntFromByteBuffer(ByteBuffer buf)
 		{
-			byte[] bytes = new byte[4];
 			// Reverses the four bytes of the value read, so a length stored in the opposite byte
 			// order comes out right.
-			bytes = BitConverter.GetBytes(buf.ReadInt32());
+			byte[] bytes = BitConverter.GetBytes(buf.ReadInt32());
 			return ByteBuffer.Wrap(new byte[] {bytes[3], bytes[2], bytes[1], bytes[0] }).ReadInt32();
 		}
 
@@ -67,19 +61,19 @@ namespace TCIntegratorCommHelper.Common
 
 		public string stripXMLHeader(string xml)
 		{
-			string str = xml;
-			int num = xml.IndexOf("<?xml");
-			if (num >= 0)
+			string result = xml;
+			int headerStart = xml.IndexOf("<?xml");
+			if (headerStart >= 0)
 			{
 				// Only the first "?>" is looked for; the text is changed only when it follows
 				// "<?xml", otherwise the input is returned unchanged.
-				int num1 = xml.IndexOf("?>");
-				if (num1 > num)
+				int headerEnd = xml.IndexOf("?>");
+				if (headerEnd > headerStart)
 				{
-					str = xml.Substring(num1 + 2);
+					result = xml.Substring(headerEnd + 2);
 				}
 			}
-			return str;
+			return result;
 		}
 	}
 }
