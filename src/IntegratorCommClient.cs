@@ -71,10 +71,7 @@ namespace TCIntegratorCommHelper
             skipCertValidation = bSkipCertValidation;
             integratorURL = BABase64.DecodeSpecial(aIntegratorURLBase64);
 
-            string versionString =
-                    System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-
-            appVersion = versionString;
+            appVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             configFilePath = aConfigFilePath;
         }
 
@@ -389,7 +386,7 @@ namespace TCIntegratorCommHelper
                         BALog.Log("Failed to post data with HttpStatusCode - " + response.StatusCode.ToString());
 
                     if (exp != null)
-                        BALog.Log("Failed to post with exception - " + exp.ToString()); ;
+                        BALog.Log("Failed to post with exception - " + exp.ToString());
 
                     returnCode = HeartbeatResult.FailedWithException;
                 }
@@ -408,8 +405,6 @@ namespace TCIntegratorCommHelper
 
         private string BuildPostData(string nameSpace)
         {
-            _ = string.Empty;
-
             StringBuilder postStrBuilder = new StringBuilder();
             if (heartbeatType == HeartbeatType.Agent)
             {
