@@ -17,17 +17,17 @@ namespace TCIntegratorCommHelper
             string logDirPath = string.Empty;
             string integratorUrl = string.Empty;
             string sub_uid = string.Empty;
-            int exit_type = -1;
+            int event_type = -1;
             // Used only when -ttl is absent or its value fails to parse; a bad -ttl value leaves
             // this default in place.
             int ttl = 360;
             HeartbeatType heartbeat_type = HeartbeatType.Agent;
             string sid = string.Empty;
-            string rtUserID = string.Empty;
+            string remoteTaskID = string.Empty;
             bool isStart = false;
-            string tu_encoded = string.Empty;
+            string tech_user_name = string.Empty;
             string process_name = string.Empty;
-            bool sendToViewer = false;
+            bool skipCertValidation = false;
             string configPath = string.Empty;
 
             Console.WriteLine("****** Starting ******");
@@ -52,10 +52,10 @@ namespace TCIntegratorCommHelper
                 }
                 else if (args[i] == "-et")
                 {
-                    // A missing or non-numeric value keeps exit_type at -1 rather than failing.
-                    if (i + 1 < args.Length && Int32.TryParse(args[i + 1], out int exitTypeValue))
+                    // A missing or non-numeric value keeps event_type at -1 rather than failing.
+                    if (i + 1 < args.Length && Int32.TryParse(args[i + 1], out int eventTypeValue))
                     {
-                        exit_type = exitTypeValue;
+                        event_type = eventTypeValue;
                     }
                 }
                 else if (args[i] == "-ttl")
@@ -89,7 +89,7 @@ namespace TCIntegratorCommHelper
                 {
                     if (i + 1 < args.Length)
                     {
-                        rtUserID = args[i + 1];
+                        remoteTaskID = args[i + 1];
                     }
                 }
                 else if (args[i] == "-isStart")
@@ -107,7 +107,7 @@ namespace TCIntegratorCommHelper
                         // The value arrives in the '-'-for-'=' Base64 form; a value that does not
                         // decode becomes empty, which later counts as missing and blocks the
                         // request.
-                        tu_encoded = args[i + 1].DecodeSpecial();
+                        tech_user_name = args[i + 1].DecodeSpecial();
                     }
                 }
                 else if (args[i] == "-svchk")
@@ -129,7 +129,7 @@ namespace TCIntegratorCommHelper
                 }
                 else if (args[i] == "-sv")
                 {
-                    sendToViewer = true;
+                    skipCertValidation = true;
                 }
                 else if (args[i] == "-lp")
                 {
@@ -162,7 +162,7 @@ namespace TCIntegratorCommHelper
             if (!string.IsNullOrEmpty(integratorUrl))
             {
                 bool readyForRequest = true;
-                var client = new IntegratorCommClient(integratorUrl, sendToViewer, configPath);
+                var client = new IntegratorCommClient(integratorUrl, skipCertValidation, configPath);
                 // Each type has its own required fields; empty strings count as missing. Agent
                 // needs -suid, viewer start/end needs -sid and -rtid, tech name needs -sid and
                 // -tu64, and service or process checks need -sid and -n.
@@ -170,7 +170,7 @@ namespace TCIntegratorCommHelper
                 {
                     if (!string.IsNullOrEmpty(sub_uid))
                     {
-                        client.SetHeartbeatForAgent(sub_uid, exit_type, ttl);
+                        client.SetHeartbeatForAgent(sub_uid, event_type, ttl);
                     }
                     else
                     {
@@ -179,9 +179,9 @@ namespace TCIntegratorCommHelper
                 }
                 else if (heartbeat_type == HeartbeatType.ViewerStartEndSession)
                 {
-                    if (!string.IsNullOrEmpty(sid) && !string.IsNullOrEmpty(rtUserID))
+                    if (!string.IsNullOrEmpty(sid) && !string.IsNullOrEmpty(remoteTaskID))
                     {
-                        client.SetHeartbeatForViewerStartEndSession(sid, rtUserID, isStart);
+                        client.SetHeartbeatForViewerStartEndSession(sid, remoteTaskID, isStart);
                     }
                     else
                     {
@@ -190,9 +190,9 @@ namespace TCIntegratorCommHelper
                 }
                 else if (heartbeat_type == HeartbeatType.ViewerRemoteTechName)
                 {
-                    if (!string.IsNullOrEmpty(sid) && !string.IsNullOrEmpty(tu_encoded))
+                    if (!string.IsNullOrEmpty(sid) && !string.IsNullOrEmpty(tech_user_name))
                     {
-                        client.SetHeartbeatForViewerSendRemoteTechUser(sid, tu_encoded);
+                        client.SetHeartbeatForViewerSendRemoteTechUser(sid, tech_user_name);
                     }
                     else
                     {
